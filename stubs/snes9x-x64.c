@@ -35,9 +35,9 @@ int main(int argc, char **argv)
     fclose(f);
 
     void **pointers = place(0x140405000, 0x1000);
-    pointers[(0xEC8 / 8)] = ram;
-    pointers[(0xED0 / 8)] = rom;
-    pointers[(0xEE0 / 8)] = vram;
+    pointers[0xEC8 / 8] = ram;
+    pointers[0xED0 / 8] = rom;
+    pointers[0xEE0 / 8] = vram;
 
     /* Lets a process that is not this one's parent read and write its memory. */
     prctl(PR_SET_PTRACER, PR_SET_PTRACER_ANY);
