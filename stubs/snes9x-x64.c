@@ -1,7 +1,7 @@
 /* Plain stand-in for the snes9x-x64 emulator: a process of that name holding the memory
    copies that Game1 reads. RAM (128 KiB), VRAM (64 KiB) and the ROM file named as the
-   argument sit at fixed addresses below 2 GiB; their addresses stand at 0x140405EC8,
-   0x140405ED0 and 0x140405EE0, where the emulator keeps them.
+   argument sit where the system places them, above 4 GiB as in a 64-bit process; their
+   addresses stand at 0x140405EC8, 0x140405ED0 and 0x140405EE0, where the emulator keeps them.
    Each standard-input line "ADDR [BYTE...]" (hex) writes the bytes into RAM at ADDR and
    prints the byte now at ADDR. */
 #define _GNU_SOURCE
@@ -13,7 +13,7 @@
 static void *place(unsigned long address, size_t size)
 {
     void *p = mmap((void *)address, size, PROT_READ | PROT_WRITE,
-                   MAP_PRIVATE | MAP_ANONYMOUS | MAP_FIXED_NOREPLACE, -1, 0);
+                   MAP_PRIVATE | MAP_ANONYMOUS | (address ? MAP_FIXED_NOREPLACE : 0), -1, 0);
     if (p == MAP_FAILED) { perror("mmap"); exit(1); }
     return p;
 }
@@ -27,9 +27,9 @@ int main(int argc, char **argv)
     long romSize = ftell(f);
     rewind(f);
 
-    unsigned char *ram = place(0x10000000, 0x20000);
-    unsigned char *vram = place(0x10100000, 0x10000);
-    unsigned char *rom = place(0x10200000, romSize + 1);
+    unsigned char *ram = place(0, 0x20000);
+    unsigned char *vram = place(0, 0x10000);
+    unsigned char *rom = place(0, romSize + 1);
     if (fread(rom, 1, romSize, f) != (size_t)romSize) { perror(argv[1]); return 1; }
     fclose(f);
 

@@ -36,9 +36,9 @@ namespace GameName1
         private Texture2D smallSquare;
         private SpriteFont font;
         private SpriteFont tinyFont;
-        private int pcRamAddress;
-        private int pcRomAddress;
-        private int pcVramAddress;
+        private long pcRamAddress;
+        private long pcRomAddress;
+        private long pcVramAddress;
         private int processHandle;
 
         private Process[] p;
@@ -137,19 +137,19 @@ namespace GameName1
                 processSize = 1;
 
                 // Each of these three fixed addresses in the emulator process holds a pointer to
-                // one of its memory copies. Only the low 4 bytes are read and kept as an int, and
-                // GrabData, GrabROMData and GrabVRAMData add their offsets to that int.
+                // one of its memory copies. All 8 bytes are read and kept as a long, and
+                // GrabData, GrabROMData and GrabVRAMData add their offsets to that long.
                 pcRamPointer = new IntPtr(0x140405EC8);
-                pBytes = ReadMemory(pcRamPointer, 4, this.processHandle);
-                pcRamAddress = BitConverter.ToInt32(pBytes, 0);
+                pBytes = ReadMemory(pcRamPointer, 8, this.processHandle);
+                pcRamAddress = BitConverter.ToInt64(pBytes, 0);
 
                 pcRomPointer = new IntPtr(0x140405ED0);
-                pBytes = ReadMemory(pcRomPointer, 4, this.processHandle);
-                pcRomAddress = BitConverter.ToInt32(pBytes, 0);
+                pBytes = ReadMemory(pcRomPointer, 8, this.processHandle);
+                pcRomAddress = BitConverter.ToInt64(pBytes, 0);
 
                 pcVramPointer = new IntPtr(0x140405EE0);
-                pBytes = ReadMemory(pcVramPointer, 4, this.processHandle);
-                pcVramAddress = BitConverter.ToInt32(pBytes, 0);
+                pBytes = ReadMemory(pcVramPointer, 8, this.processHandle);
+                pcVramAddress = BitConverter.ToInt64(pBytes, 0);
 
 
 
