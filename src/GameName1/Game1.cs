@@ -265,8 +265,9 @@ namespace GameName1
                     confirmedTextBoxOpen = true;
                 }
 
-                // The scroll moves 10 pixels per frame while the key or stick is held. Only the
-                // top is clamped here. Draw shortens the source rectangle near the bottom.
+                // The scroll moves 10 pixels per frame while the key or stick is held. It stops at
+                // the top and at the overlay's height. Draw shortens the source rectangle near the
+                // bottom.
                 if (GamePad.GetState(PlayerIndex.One).ThumbSticks.Right.Y > 0 || currentKeyboard.IsKeyDown(Keys.Up))
                 {
                     textOverlayY -= 10;
@@ -276,6 +277,8 @@ namespace GameName1
                 else if (GamePad.GetState(PlayerIndex.One).ThumbSticks.Right.Y < 0 || currentKeyboard.IsKeyDown(Keys.Down))
                 {
                     textOverlayY += 10;
+                    if (textOverlay != null && textOverlayY > textOverlay.Height)
+                        textOverlayY = textOverlay.Height;
                 }
 
             }

@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using GameName1;
+using Microsoft.Xna.Framework.Input;
 using Xunit;
 
 // Runs under Xvfb, with stubs/ built and on LD_LIBRARY_PATH (see README). One class, so that
@@ -59,6 +61,13 @@ public class Game1Tests : IDisposable
     private static T Field<T>(Game1 game, string name)
     {
         return (T)typeof(Game1).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(game);
+    }
+
+    // Replaces the keys that MonoGame's Keyboard reports as held down.
+    private static void HoldKeys(params Keys[] keys)
+    {
+        typeof(Keyboard).GetMethod("SetKeys", BindingFlags.NonPublic | BindingFlags.Static)
+            .Invoke(null, new object[] { new List<Keys>(keys) });
     }
 
     [Fact]
@@ -120,6 +129,12 @@ public class Game1Tests : IDisposable
             Assert.False(Field<bool>(game, "confirmedTextBoxOpen"));
             game.RunOneFrame();
             Assert.True(Field<bool>(game, "confirmedTextBoxOpen"));
+
+            // Holding Down scrolls the line no further than the overlay's height.
+            HoldKeys(Keys.Down);
+            for (int i = 0; i < 210; i++) game.RunOneFrame();
+            HoldKeys();
+            Assert.Equal(2000, Field<int>(game, "textOverlayY"));
 
             Poke("10 07");
             game.RunOneFrame();
