@@ -237,7 +237,7 @@ namespace GameName1
                 }
 
                 // This runs only on the closed-to-open edge, so the ROM is read and a render
-                // target created once per box, not every frame.
+                // target created once per box, not every frame. The previous one is disposed.
                 if (textBoxOpen && !lastTextBoxOpen)
                 {
                        textOverlayY = 0;
@@ -254,6 +254,7 @@ namespace GameName1
                         // both the table and the ROM file were found, so table and z3File are set.
                         jpnLine = table.GetLine(z3File, ref table, (int)jTextStart);              
 
+                        if (textOverlay != null) { textOverlay.Dispose(); }
                         textOverlay = CreateTextOverlay(jpnLine);
                 }
 

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using GameName1;
+using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Xunit;
 
@@ -135,6 +136,7 @@ public class Game1Tests : IDisposable
             for (int i = 0; i < 210; i++) game.RunOneFrame();
             HoldKeys();
             Assert.Equal(2000, Field<int>(game, "textOverlayY"));
+            RenderTarget2D firstOverlay = Field<RenderTarget2D>(game, "textOverlay");
 
             Poke("10 07");
             game.RunOneFrame();
@@ -145,6 +147,8 @@ public class Game1Tests : IDisposable
             Poke("10 0E");
             game.RunOneFrame();
             Assert.Equal("て", Field<string>(game, "jpnLine"));
+            // The new box's overlay replaces the old one, which is disposed.
+            Assert.True(firstOverlay.IsDisposed);
         }
     }
 }
