@@ -33,12 +33,14 @@ public class TableReader
         htoeEntries = new Hashtable();
         etohEntries = new Hashtable();
 
-        // Every line must contain '=', or indexing keyValue[1] throws. Anything after a second '='
-        // is dropped. If a key or entry appears twice, the later line wins.
+        // A line without '=', such as a blank one, is skipped. Anything after a second '=' is
+        // dropped. If a key or entry appears twice, the later line wins.
         foreach (string line in lines)
         {
             //file is in format HEX=ENTRY
             string[] keyValue = line.Split('=');
+            if (keyValue.Length < 2)
+                continue;
             htoeEntries[keyValue[0]] = keyValue[1];
             etohEntries[keyValue[1]] = keyValue[0];
         }
@@ -348,8 +350,14 @@ public class TableReader
             else if (b == 0xE4) //2 wide for some glyphs in battle
             {
                 // This advances the width by two without adding text, so wrapping can come earlier
-                // than the visible characters suggest.
+                // than the visible characters suggest. A wrap that falls between the two is made
+                // there.
                 currWidth++;
+                if (currWidth % maxLineWidth == 0)
+                {
+                    text += "\n";
+                    currWidth = 0;
+                }
                 currWidth++;
             }
             else
@@ -358,9 +366,9 @@ public class TableReader
                 currWidth++;
             }
 
-            // A newline is added only when the text does not already end in one. This avoids
-            // doubling a break that the control codes already made.
-            if (currWidth != 0 && currWidth % maxLineWidth == 0)
+            // A newline is added only when the text is not empty and does not already end in one.
+            // This avoids doubling a break that the control codes already made.
+            if (currWidth != 0 && currWidth % maxLineWidth == 0 && text.Length > 0)
             {
                 {
                     string lastChar = text.Substring(text.Length-1, 1);
@@ -385,7 +393,8 @@ public class TableReader
     }
 
     /// <summary>
-    /// Characters with no table entry are dropped. Each code is stored as a single byte, and a 0x00
+    /// Characters with no table entry are dropped. Each code up to 0xFF is stored as one byte, a
+    /// higher one (such as FD12) as its two bytes, FD then 12, as GetLine reads them, and a 0x00
     /// is appended. If no character maps, this returns null rather than an empty array.
     /// </summary>
     public byte[] StringToHex(string str)
@@ -398,7 +407,11 @@ public class TableReader
         {
             eTH = EntryToHex(str[i].ToString());
             if (eTH != -1)
+            {
+                if (eTH > 0xFF)
+                    hexArr.Add((byte)(eTH >> 8));
                 hexArr.Add((byte)eTH);
+            }
         }
         if (hexArr.Count > 0)
         {
