@@ -411,11 +411,12 @@ namespace GameName1
        
 
         /// <summary>
-        /// Only the first byte of the buffer is written, whatever its length.
+        /// Only the first byte of the buffer is written, whatever its length. The handle opened in
+        /// LoadContent carries the same all-access rights (0x1F0FFF) and is used again.
         /// </summary>
         public void WriteData(byte[] bytes, int address)
         {
-            int handle = OpenProcess(0x1F0FFF, false, p[0].Id); //all access
+            int handle = this.processHandle; //all access
 
             int n = 0;
             bool b = WriteProcessMemory(handle, (IntPtr)(this.pcRamAddress + address), bytes, 1, ref n);
