@@ -65,7 +65,6 @@ public class TableReader
     /// </summary>
     public int EntryToHex(string entry)
     {
-        string s = (string)etohEntries[entry];
         if (etohEntries[entry] != null)
             return Int32.Parse((string)etohEntries[entry], System.Globalization.NumberStyles.HexNumber);
         else
@@ -88,7 +87,7 @@ public class TableReader
     }
 
     /// <summary>
-    /// This decodes from loc until an 0xFB byte or until maxLength bytes are consumed. dTL counts
+    /// This decodes from loc until an 0xFB byte or until maxLength bytes are consumed. bytesRead counts
     /// every byte read, including argument bytes. Lines are wrapped every maxLineWidth (10) width
     /// units.
     /// </summary>
@@ -96,13 +95,13 @@ public class TableReader
     {
         string text = "";
         int b = 0;
-        int dTL = 0;
+        int bytesRead = 0;
         int currWidth = 0;
         f.Seek(loc, SeekOrigin.Begin);
         // If the first byte is 0xFB, the loop never runs and an empty string is returned. At end
         // of file, ReadByte keeps returning -1, and only the maxLength check ends the loop.
         b = f.ReadByte();
-        dTL++;
+        bytesRead++;
         while (b != 0xFB)
         {
             if (b == 0xF7)
@@ -146,7 +145,7 @@ public class TableReader
                 //scroll text box up
                 //next byte is number of lines
                 int lineCount = f.ReadByte();
-                dTL++;
+                bytesRead++;
                 if (text.Length > 0)
                 {
                    
@@ -165,13 +164,13 @@ public class TableReader
             {
                 //window freeze delay
                 int delay = f.ReadByte();
-                dTL++;
+                bytesRead++;
             }
             else if (b == 0xFD)
             {
                 //jpn specific code for 64768 to 65023
                 int jSpecCode = f.ReadByte();
-                dTL++;
+                bytesRead++;
                 // 64768 is 0xFD00, so 0xFD followed by byte n looks up table key FD00+n. For
                 // example, n = 0x12 gives key "FD12".
                 text += t.HexToEntry(64768 + jSpecCode);
@@ -180,7 +179,7 @@ public class TableReader
             else if (b == 0xFE)
             {
                 int code = f.ReadByte();
-                dTL++;
+                bytesRead++;
                 if (code == 0x67) //YES
                 {
 
@@ -225,22 +224,22 @@ public class TableReader
                 {
                     // These control codes carry one argument byte, which is skipped unread.
                     f.ReadByte();
-                    dTL++;
+                    bytesRead++;
                 }
                 else if (code == 0x78) //:destination
                 {
                     f.ReadByte();
-                    dTL++;
+                    bytesRead++;
                 }
                 else if (code == 0x79) //HERO
                 {
                     f.ReadByte();
-                    dTL++;
+                    bytesRead++;
                 }
                 else if (code == 0x7A) //:hero
                 {
                     f.ReadByte();
-                    dTL++;
+                    bytesRead++;
                 }
                 else if (code == 0x7B) //TERMINATION
                 {
@@ -303,7 +302,7 @@ public class TableReader
                 {
                     // These codes also take one argument byte, which is skipped.
                     f.ReadByte();
-                    dTL++;
+                    bytesRead++;
                 }
                 else if (code == 0x6A) //LINK JAPANESE
                 {
@@ -385,8 +384,8 @@ public class TableReader
             // The terminator is tested on the freshly read byte, so 0xFB is never passed to the
             // branches above.
             b = f.ReadByte();
-            dTL++;
-            if (b == 0xFB || dTL > maxLength)
+            bytesRead++;
+            if (b == 0xFB || bytesRead > maxLength)
                 break; //not sure why you can't read past 0xFB but program only works when it terminates here
         }
         return text;
@@ -402,25 +401,23 @@ public class TableReader
         ArrayList hexArr = new ArrayList();
         byte[] gameBytes = null;
         //no discriminating all same bit, pretty sure games reads it like that
-        int eTH = 0;
+        int hex = 0;
         for (int i = 0; i < str.Length; i++)
         {
-            eTH = EntryToHex(str[i].ToString());
-            if (eTH != -1)
+            hex = EntryToHex(str[i].ToString());
+            if (hex != -1)
             {
-                if (eTH > 0xFF)
-                    hexArr.Add((byte)(eTH >> 8));
-                hexArr.Add((byte)eTH);
+                if (hex > 0xFF)
+                    hexArr.Add((byte)(hex >> 8));
+                hexArr.Add((byte)hex);
             }
         }
         if (hexArr.Count > 0)
         {
-            byte th = 0;
             gameBytes = new byte[(hexArr.Count + 1)];
             for (int i = 0; i < hexArr.Count; i++)
             {
-                th = (byte)hexArr[i];
-                gameBytes[i] = th;
+                gameBytes[i] = (byte)hexArr[i];
             }
             gameBytes[hexArr.Count] = 0x00; //terminator byte
         }
