@@ -363,10 +363,10 @@ namespace GameName1
         /// <summary>
         /// The result of ReadProcessMemory is not checked. On failure the buffer stays all zeros.
         /// </summary>
-        public static byte[] ReadMemory(IntPtr adress, int processSize, int processHandle)
+        public static byte[] ReadMemory(IntPtr address, int size, int processHandle)
         {
-            byte[] bytes = new byte[processSize];
-            ReadProcessMemory(processHandle, adress, bytes, processSize, 0);
+            byte[] bytes = new byte[size];
+            ReadProcessMemory(processHandle, address, bytes, size, 0);
             return bytes;
         }
 
