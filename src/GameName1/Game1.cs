@@ -321,13 +321,8 @@ namespace GameName1
 
             const int boxY = 18;
             const int boxIncY = 28;
-            int snes9xY = boxY;
-            int snes9xIncY = boxIncY;
+            int overlayDrawY = boxY;
 
-
-                int x = mode;
-                string modeText = x.ToString("X") + " ";
-  
 
             spriteBatch.Draw(sidePanel, Vector2.Zero, Color.White);
 
@@ -335,20 +330,20 @@ namespace GameName1
             {
                 if (textOverlay != null)
                 {
-                    snes9xY -= 10;
+                    overlayDrawY -= 10;
 
                     // The window shows 782 rows of the overlay. Near the end the source rectangle
                     // is cut to what remains. For example, with textOverlayY 1500 on a 2000-tall
                     // overlay, 500 rows are drawn.
-                    int source_height = 782;
-                    if (textOverlayY+ source_height >= textOverlay.Height)
+                    int sourceHeight = 782;
+                    if (textOverlayY+ sourceHeight >= textOverlay.Height)
                     {
-                        source_height = textOverlay.Height- textOverlayY;
+                        sourceHeight = textOverlay.Height- textOverlayY;
                     }
 
-                    spriteBatch.Draw(textOverlay, new Vector2(10f, snes9xY ), new Rectangle(0, textOverlayY, textOverlay.Width, source_height), Color.White);
+                    spriteBatch.Draw(textOverlay, new Vector2(10f, overlayDrawY ), new Rectangle(0, textOverlayY, textOverlay.Width, sourceHeight), Color.White);
                 }
-                snes9xY += snes9xIncY;
+                overlayDrawY += boxIncY;
             }
  
 
