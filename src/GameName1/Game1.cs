@@ -411,10 +411,8 @@ namespace GameName1
         /// </summary>
         public void WriteData(byte[] bytes, int address)
         {
-            int handle = this.processHandle; //all access
-
             int n = 0;
-            bool b = WriteProcessMemory(handle, (IntPtr)(this.pcRamAddress + address), bytes, 1, ref n);
+            WriteProcessMemory(this.processHandle, (IntPtr)(this.pcRamAddress + address), bytes, 1, ref n);
         }
 
         public static bool GetBit(int byt, int bitNumber)
