@@ -41,7 +41,7 @@ namespace GameName1
         private long pcVramAddress;
         private int processHandle;
 
-        private Process[] p;
+        private Process[] emulatorProcesses;
         private uint PROCESS_ALL_ACCESS;
 
         private IntPtr pcRamPointer;
@@ -106,8 +106,8 @@ namespace GameName1
             // This mask is built from the five access-right flags plus the END bits and is passed
             // to OpenProcess in LoadContent.
             PROCESS_ALL_ACCESS = DELETE | READ_CONTROL | WRITE_DAC | WRITE_OWNER | SYNCHRONIZE | END;
-            p = Process.GetProcessesByName("snes9x-x64");
-            if (p.Length != 1)
+            emulatorProcesses = Process.GetProcessesByName("snes9x-x64");
+            if (emulatorProcesses.Length != 1)
             {
                 errorMessage += "Error trying to\n  connect to Process:\n  snes9x-x64";
             }
@@ -133,7 +133,7 @@ namespace GameName1
             byte[] pBytes;
             if (errorMessage == "")
             {
-                processHandle = OpenProcess(PROCESS_ALL_ACCESS, false, p[0].Id);
+                processHandle = OpenProcess(PROCESS_ALL_ACCESS, false, emulatorProcesses[0].Id);
                 processSize = 1;
 
                 // Each of these three fixed addresses in the emulator process holds a pointer to
@@ -489,9 +489,9 @@ namespace GameName1
             int i = 0;
             while (i < 8)
             {
-                int range = flags & (1 << i);
+                int bit = flags & (1 << i);
 
-                if (range != 0)
+                if (bit != 0)
                 {
                     pointedAtList.Add(i);
                 }
